@@ -14,7 +14,7 @@ namespace StorePlugin.Stores
     {
         private const string PopularMetaCategory = "__POPULAR__";
         private const string InstalledMetaCategory = "__INSTALLED__";
-        private static readonly string ApiBase = "https://api.modrinth.com/v2";
+        private static readonly string ApiBase = Environment.GetEnvironmentVariable("MODRINTH_API_BASE") ?? "https://api.modrinth.com/v2";
         private static readonly string[] ExcludedProjectTypes = { "modpack", "resourcepack", "shader", "datapack" };
         private static readonly string[] SupportedFilterKeys = { "GameVersions", "ModLoaders", "Type" };
         private const string PluginsDir = "plugins";
@@ -185,8 +185,8 @@ namespace StorePlugin.Stores
         {
             var entries = new List<IStoreEntry>();
 
-            // Hits are processed concurrently, so the order of the returned entries is not the
-            // search order. Access to the shared list is locked in both branches.
+            // Hits are processed concurrently, and the entries are put back in the search order at
+            // the end. Access to the shared list is locked in both branches.
             await Parallel.ForEachAsync(result.Hits.AsParallel(), async (project, cancellationToken) =>
             {
                 // A cached entry still has its install state refreshed, because that state can
@@ -222,7 +222,7 @@ namespace StorePlugin.Stores
                 }
             });
 
-            return entries;
+            return entries.OrderBy(e => result.Hits.FindIndex(h => h.ProjectId == e.Id)).ToList();
         }
 
         public override async Task<PagedRecords<IStoreEntry>> GetEntriesForCategory(IStoreEntryType entryType, string categoryId, string categoryType = "", int page = 0, int pageSize = 50)
@@ -235,9 +235,7 @@ namespace StorePlugin.Stores
         {
             if (categoryId == InstalledMetaCategory)
             {
-                // The installed list ignores the requested page and size and always asks for the
-                // first 50.
-                return await GetInstalledEntries(0, 50);
+                return await GetInstalledEntries(page, pageSize);
             }
 
             // The type facet is left out here because category browsing adds its own project_type
@@ -288,7 +286,7 @@ namespace StorePlugin.Stores
         public override async Task<IStoreEntry?> GetEntry(string id)
         {
             // A cache hit returns the shared cached instance after refreshing its install state. A
-            // cache miss returns a fresh entry whose install state is not populated here.
+            // cache miss returns a fresh entry whose install state is populated the same way.
             if (EntryCache.TryGetValue(id, out var cachedEntry))
             {
                 PopulateInstallInfo(cachedEntry);
@@ -316,6 +314,7 @@ namespace StorePlugin.Stores
                 return null;
 
             var entry = new ModrinthEntry(project, versions.OrderByDescending(v => v.DatePublished).FirstOrDefault());
+            PopulateInstallInfo(entry);
             EntryCache.Add(id, entry);
             return entry;
         }
@@ -351,8 +350,8 @@ namespace StorePlugin.Stores
 
         private async Task<RunningTask> InstallEntryInternal(ModrinthEntry entry, Dictionary<string, string>? filters = null)
         {
-            // The task title depends on IsInstalled. The install itself, however, returns early
-            // for entries already recorded as installed.
+            // The task title depends on IsInstalled. An installed entry is updated to the version
+            // that it resolves to.
             var taskTitle = entry.IsInstalled ? $"Updating {entry.Name}..." : $"Installing {entry.Name}...";
             return RunningTasks.CreateTask(taskTitle).RunAsync(async task =>
             {
@@ -386,9 +385,9 @@ namespace StorePlugin.Stores
             {
                 return ActionResult.Success;
             }
-            // An entry that is already installed, whether as the root or as a dependency, is
-            // skipped rather than updated.
-            if (FindInstalledItem(entry.Id) != null)
+            // A dependency that is already installed is skipped rather than updated. The root,
+            // the only entry seen while the set is empty, is installed again to update it.
+            if (installingSet.Count > 0 && FindInstalledItem(entry.Id) != null)
             {
                 return ActionResult.Success;
             }
@@ -417,9 +416,9 @@ namespace StorePlugin.Stores
                             var version = JsonConvert.DeserializeObject<ModrinthVersion>(versionJson);
                             if (version != null && !string.IsNullOrEmpty(version.Id))
                             {
-                                // If the dependency has no project id, the version's own id is
+                                // If the dependency has no project id, the version's project id is
                                 // used as the project lookup key.
-                                var projectResponse = await HttpClient.GetAsync(ApiBase + "/project/" + (dep.ProjectId ?? version.Id));
+                                var projectResponse = await HttpClient.GetAsync(ApiBase + "/project/" + (dep.ProjectId ?? version.ProjectId));
                                 if (projectResponse.IsSuccessStatusCode)
                                 {
                                     var projectJson = await projectResponse.Content.ReadAsStringAsync();
@@ -537,6 +536,16 @@ namespace StorePlugin.Stores
             }
 
             BeforeInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
+
+            // An update replaces the files and the record of the installed version.
+            if (FindInstalledItem(entry.Id) != null)
+            {
+                var removed = await DeleteEntry(entry.Id);
+                if (!removed.Status)
+                {
+                    return removed;
+                }
+            }
 
             if (OperatingSystem.IsWindows())
             {
@@ -668,8 +677,8 @@ namespace StorePlugin.Stores
                 foreach (var relativePath in filesToMove)
                 {
                     // Recorded paths are not rewritten after a move. A path that contains a
-                    // separator still points at the original location, so re-enabling it finds no
-                    // source file and does nothing.
+                    // separator still points at the original location, where enabling puts the
+                    // file back.
                     var source = relativePath.IndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) >= 0
                         ? Path.Combine(App.BaseDirectory, relativePath)
                         : Path.Combine(activeDir, relativePath);
@@ -693,10 +702,11 @@ namespace StorePlugin.Stores
                 var filesToMove = installEntry.EntryInstalledFiles ?? [];
                 foreach (var relativePath in filesToMove)
                 {
-                    var source = relativePath.IndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) >= 0
+                    var destination = relativePath.IndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) >= 0
                         ? Path.Combine(App.BaseDirectory, relativePath)
-                        : Path.Combine(disabledDir, relativePath);
-                    var destination = Path.Combine(activeDir, Path.GetFileName(source));
+                        : Path.Combine(activeDir, relativePath);
+                    var source = Path.Combine(disabledDir, Path.GetFileName(destination));
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
 
                     if (File.Exists(source))
                     {
