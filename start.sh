@@ -8,5 +8,5 @@ dotnet build StorePlugin.slnx -v q -nologo >&2
 dotnet stubs/ModrinthApi/bin/Debug/net10.0/ModrinthApi.dll --urls "http://127.0.0.1:$port" &
 stub=$!
 trap 'kill $stub' EXIT
-until curl -s "http://127.0.0.1:$port/tag/loader" > /dev/null; do sleep 0.2; done
+until curl -sf "http://127.0.0.1:$port/tag/loader" > /dev/null; do kill -0 $stub; sleep 0.2; done
 MODRINTH_API_BASE="http://127.0.0.1:$port" dotnet example/bin/Debug/net10.0/Example.dll "${1:-server}"

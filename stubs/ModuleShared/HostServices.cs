@@ -26,6 +26,7 @@ namespace ModuleShared
             lock (_items) _items.Add(item);
         }
 
+        // Records are held by reference, so an update has only to find the record it changes.
         public void Update<T>(T item) where T : class
         {
             lock (_items) _items[_items.IndexOf(item)] = item;
