@@ -61,7 +61,7 @@ public static class StubApi
                     slug = (string?)p["slug"],
                     title = (string?)p["title"],
                     description = (string?)p["description"],
-                    categories = Values(p, "categories").Concat(Values(p, "loaders")),
+                    categories = SearchCategories(p),
                     versions = Values(p, "game_versions"),
                     downloads = (long?)p["downloads"],
                 }),
@@ -126,12 +126,15 @@ public static class StubApi
     private static IEnumerable<string> Values(JsonNode node, string name) => node[name]?.AsArray().Select(v => (string)v!) ?? [];
 
     // In search, a project's loaders count as categories.
+    private static IEnumerable<string> SearchCategories(JsonNode project) => Values(project, "categories").Concat(Values(project, "loaders"));
+
     private static bool HasFacet(JsonNode project, string facet)
     {
-        var (key, value) = (facet[..facet.IndexOf(':')], facet[(facet.IndexOf(':') + 1)..]);
-        return key switch
+        var parts = facet.Split(':', 2);
+        var value = parts[1];
+        return parts[0] switch
         {
-            "categories" => Values(project, "categories").Concat(Values(project, "loaders")).Contains(value),
+            "categories" => SearchCategories(project).Contains(value),
             "versions" => Values(project, "game_versions").Contains(value),
             "project_type" => (string?)project["project_type"] == value,
             _ => false,

@@ -30,8 +30,8 @@ namespace ModuleShared
         /// <summary>Extracts the archive into destination and lists the extracted files' paths relative to it.</summary>
         public static Task ExtractZipArchiveAsync(string archive, string destination, List<string> extractedFileFullPaths)
         {
-            ZipFile.ExtractToDirectory(archive, destination, overwriteFiles: true);
             using var zip = ZipFile.OpenRead(archive);
+            zip.ExtractToDirectory(destination, overwriteFiles: true);
             extractedFileFullPaths.AddRange(zip.Entries
                 .Where(e => e.Name.Length > 0)
                 .Select(e => e.FullName.Replace('/', Path.DirectorySeparatorChar)));
