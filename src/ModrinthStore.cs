@@ -44,7 +44,7 @@ namespace StorePlugin.Stores
         private async Task<IEnumerable<IStoreCategory>> GetModrinthCategories()
         {
             // Categories are fetched once per instance and never expire. After a failed fetch,
-            // only the two meta categories are cached for good.
+            // only the two meta categories are returned, and the next call fetches again.
             if (_cachedCategories != null) return _cachedCategories;
 
             var categories = new List<IStoreCategory>
@@ -104,6 +104,7 @@ namespace StorePlugin.Stores
                             .ToList();
 
                         categories.AddRange(storeCategories);
+                        _cachedCategories = categories;
                     }
                 }
             }
@@ -111,8 +112,7 @@ namespace StorePlugin.Stores
             {
             }
 
-            _cachedCategories = categories;
-            return _cachedCategories;
+            return categories;
         }
 
         private static string FormatCategoryName(string name)
@@ -392,6 +392,10 @@ namespace StorePlugin.Stores
                 return ActionResult.Success;
             }
 
+            // The root's install events are raised around its whole task, so only a dependency
+            // raises them when its own files are installed.
+            var isDependency = installingSet.Count > 0;
+
             // The id is marked before its dependencies are walked, so a dependency that points
             // back to this entry ends the recursion.
             installingSet.Add(entry.Id);
@@ -456,7 +460,7 @@ namespace StorePlugin.Stores
 
             // Dependencies are installed first, so the entry is written only after everything it
             // requires is in place.
-            var installResult = await InstallPlugin(entry, task, filters);
+            var installResult = await InstallPlugin(entry, task, filters, isDependency);
             if (!installResult.Status)
             {
                 return installResult;
@@ -485,8 +489,9 @@ namespace StorePlugin.Stores
         /// </summary>
         /// <param name="entry">The ModrinthEntry to install.</param>
         /// <param name="filters">The filters to apply to the install.</param>
+        /// <param name="isDependency">Whether the entry is installed as a dependency, which raises its own install events.</param>
         /// <returns>An ActionResult indicating if the installation was successful, including an error message if needed.</returns>
-        private async Task<ActionResult> InstallPlugin(ModrinthEntry entry, RunningTask task, Dictionary<string, string>? filters = null)
+        private async Task<ActionResult> InstallPlugin(ModrinthEntry entry, RunningTask task, Dictionary<string, string>? filters = null, bool isDependency = false)
         {
             string[] acceptableContentTypes = ["application/zip", "application/x-zip-compressed", "application/octet-stream", "application/x-java-archive", "application/java-archive"];
 
@@ -535,7 +540,10 @@ namespace StorePlugin.Stores
                 return ActionResult.FailureReason($"Failed to download {entry.Name}");
             }
 
-            BeforeInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
+            if (isDependency)
+            {
+                BeforeInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
+            }
 
             // An update replaces the files and the record of the installed version.
             if (FindInstalledItem(entry.Id) != null)
@@ -543,6 +551,7 @@ namespace StorePlugin.Stores
                 var removed = await DeleteEntry(entry.Id);
                 if (!removed.Status)
                 {
+                    File.Delete(tempPath);
                     return removed;
                 }
             }
@@ -571,6 +580,7 @@ namespace StorePlugin.Stores
                 }
                 catch (Exception ex)
                 {
+                    File.Delete(tempPath);
                     task?.End(TaskState.Failure, $"Failed to extract {entry.Name}: {ex.Message}");
                     return ActionResult.FailureReason($"Failed to extract {entry.Name}: {ex.Message}");
                 }
@@ -587,6 +597,7 @@ namespace StorePlugin.Stores
                 // resolve outside the install directory.
                 if (!dest.StartsWith(installDirPrefix, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
                 {
+                    File.Delete(tempPath);
                     task?.End(TaskState.Failure, $"Failed to install {entry.Name}: file {fileName} is not in the install directory.");
                     return ActionResult.FailureReason($"File {fileName} is not in the install directory.");
                 }
@@ -606,12 +617,14 @@ namespace StorePlugin.Stores
                 }
                 catch (Exception ex)
                 {
+                    File.Delete(tempPath);
                     task?.End(TaskState.Failure, $"Failed to install {entry.Name}: {ex.Message}");
                     return ActionResult.FailureReason($"Failed to install {entry.Name}: {ex.Message}");
                 }
             }
             else
             {
+                File.Delete(tempPath);
                 task?.End(TaskState.Failure, $"Failed to install entry {entry.Name} - file extension ({extractedExtension}) is not a supported type.");
                 return ActionResult.FailureReason($"Unsupported file type for {entry.Name}: {extractedExtension}");
             }
@@ -631,10 +644,13 @@ namespace StorePlugin.Stores
             datastore.Add(installEntry);
 
             // Deleting the temp file after a move is a no-op. After a zip extraction it removes
-            // the downloaded archive. On the earlier failure returns the temp file is left behind.
+            // the downloaded archive.
             File.Delete(tempPath);
 
-            AfterInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
+            if (isDependency)
+            {
+                AfterInstallEntry?.Invoke(entry, new EventArgs<IStoreEntry>(entry));
+            }
 
             return ActionResult.Success;
         }

@@ -36,22 +36,25 @@ public sealed class StoreJobTests : IClassFixture<StubApiFixture>, IDisposable
     private static string[] Ids(PagedRecords<IStoreEntry> page) => page.Records.Select(e => e.Id).ToArray();
 
     [Fact]
-    public async Task Categories_AreMetaThenModCategoriesAsModAndPlugin_OrMetaAloneWhenApiIsDown()
+    public async Task Categories_AreMetaThenModCategoriesAsModAndPlugin_OrMetaAloneWhileApiIsDown()
     {
         var categories = await _store.GetCategories(EntryType);
 
         Assert.Equal(["__POPULAR__/", "__INSTALLED__/", "adventure/mod", "adventure/plugin", "economy/plugin", "utility/mod", "utility/plugin"],
             categories.Select(c => $"{c.Id}/{c.Type}"));
 
+        var store = NewStore();
         await _api.StopAsync();
         try
         {
-            Assert.Equal(["__POPULAR__", "__INSTALLED__"], (await NewStore().GetCategories(EntryType)).Select(c => c.Id));
+            Assert.Equal(["__POPULAR__", "__INSTALLED__"], (await store.GetCategories(EntryType)).Select(c => c.Id));
         }
         finally
         {
             await _api.StartAsync();
         }
+
+        Assert.Equal(categories.Count(), (await store.GetCategories(EntryType)).Count());
     }
 
     [Fact]
@@ -108,6 +111,8 @@ public sealed class StoreJobTests : IClassFixture<StubApiFixture>, IDisposable
     [Fact]
     public async Task Install_PutsFilesWhereTypeLoadersOrFilterSay_AndExtractsZip()
     {
+        // Entries first seen in a listing are routed as when fetched alone.
+        await _store.GetEntriesForCategory(EntryType, "__POPULAR__");
         Assert.Equal(TaskState.Success, (await Install("FbMod001")).State);
         await Install("ZpPack01");
 
