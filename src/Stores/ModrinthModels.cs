@@ -41,6 +41,13 @@ namespace StorePlugin.Stores
         [JsonProperty("loaders")]
         public List<string>? Loaders { get; set; }
 
+        // A search hit has no "loaders": its loaders are listed among its "categories".
+        [JsonProperty("categories")]
+        private List<string>? Categories
+        {
+            set => Loaders ??= value;
+        }
+
         [JsonProperty("title")]
         public string Title { get; set; } = "";
     }
