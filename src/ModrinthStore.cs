@@ -385,16 +385,17 @@ namespace StorePlugin.Stores
             {
                 return ActionResult.Success;
             }
-            // A dependency that is already installed is skipped rather than updated. The root,
-            // the only entry seen while the set is empty, is installed again to update it.
-            if (installingSet.Count > 0 && FindInstalledItem(entry.Id) != null)
+            // The root is the only entry seen while the set is empty. Its install events are
+            // raised around its whole task, so only a dependency raises them when its own files
+            // are installed.
+            var isDependency = installingSet.Count > 0;
+
+            // A dependency that is already installed is skipped rather than updated. The root is
+            // installed again to update it.
+            if (isDependency && FindInstalledItem(entry.Id) != null)
             {
                 return ActionResult.Success;
             }
-
-            // The root's install events are raised around its whole task, so only a dependency
-            // raises them when its own files are installed.
-            var isDependency = installingSet.Count > 0;
 
             // The id is marked before its dependencies are walked, so a dependency that points
             // back to this entry ends the recursion.
