@@ -82,7 +82,7 @@ namespace StorePlugin.Stores
 
                         // Each mod category is added a second time under the "plugin" type, so the
                         // same tag can be browsed as a plugin.
-                        var noTypeCategories = modrinthCategories
+                        var pluginCategories = modrinthCategories
                             .Where(c => c.ProjectType == "mod")
                             .Select(c => new StoreCategoryVM(
                                 FormatCategoryName(c.Name),
@@ -94,7 +94,7 @@ namespace StorePlugin.Stores
                                 "plugin"
                             ));
 
-                        storeCategories.AddRange(noTypeCategories);
+                        storeCategories.AddRange(pluginCategories);
 
                         // Sorting by name, then by type, places the mod and plugin variants of a
                         // tag next to each other.
@@ -564,7 +564,7 @@ namespace StorePlugin.Stores
 
             var installDirName = GetInstallDirName(entry.Project.ProjectType, filters, entry.Project);
             var destinationRoot = Path.Combine(App.BaseDirectory, installDirName);
-            var InstalledFiles = new List<string>();
+            var installedFiles = new List<string>();
 
             if (extractedExtension.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
@@ -577,7 +577,7 @@ namespace StorePlugin.Stores
 
                     // Extracted paths are recorded relative to the application root. This is the
                     // separator form that delete and disable resolve against BaseDirectory.
-                    InstalledFiles.AddRange(extracted.Select(path => Path.Combine(installDirName, path)));
+                    installedFiles.AddRange(extracted.Select(path => Path.Combine(installDirName, path)));
                 }
                 catch (Exception ex)
                 {
@@ -609,7 +609,7 @@ namespace StorePlugin.Stores
 
                     // Overwrite lets an existing file of the same name be replaced.
                     File.Move(tempPath, dest, overwrite: true);
-                    InstalledFiles.Add(Path.Combine(installDirName, fileName));
+                    installedFiles.Add(Path.Combine(installDirName, fileName));
 
                     if (OperatingSystem.IsWindows())
                     {
@@ -639,7 +639,7 @@ namespace StorePlugin.Stores
                 StoreName = nameof(ModrinthStore),
                 InstalledOn = DateTime.UtcNow,
                 InstalledVersion = entry.Version,
-                EntryInstalledFiles = InstalledFiles
+                EntryInstalledFiles = installedFiles
             };
 
             datastore.Add(installEntry);
