@@ -187,7 +187,7 @@ namespace StorePlugin.Stores
 
             // Hits are processed concurrently, and the entries are put back in the search order at
             // the end. Access to the shared list is locked in both branches.
-            await Parallel.ForEachAsync(result.Hits.AsParallel(), async (project, cancellationToken) =>
+            await Parallel.ForEachAsync(result.Hits, async (project, cancellationToken) =>
             {
                 // A cached entry still has its install state refreshed, because that state can
                 // change within the 15-minute cache lifetime.
@@ -438,8 +438,7 @@ namespace StorePlugin.Stores
                     }
                     else if (!string.IsNullOrEmpty(dep.ProjectId))
                     {
-                        var depStoreEntry = await GetEntry(dep.ProjectId);
-                        dependencyEntry = depStoreEntry as ModrinthEntry;
+                        dependencyEntry = await GetEntry(dep.ProjectId) as ModrinthEntry;
                     }
 
                     // A dependency that cannot be resolved is skipped without failing the install.
@@ -931,7 +930,6 @@ namespace StorePlugin.Stores
                     // match the excluded category types.
                     var projectTypeOptions = projectTypes?.Where(v => !ExcludedProjectTypes.Contains(v))
                         .OrderBy(v => v)
-                        .Select(v => v)
                         .ToList() ?? ["Error"];
 
                     OptionsCache.Add("ProjectTypes", projectTypeOptions);
